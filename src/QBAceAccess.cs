@@ -1,4 +1,3 @@
-using ManagedCommon.Interfaces;
 using System;
 using System.Runtime.InteropServices;
 

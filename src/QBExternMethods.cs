@@ -12,5 +12,11 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         /// </summary>
         [DllImport("FeaturesBridge.DLL", CallingConvention = CallingConvention.Cdecl)]
         public static extern string GetQBDataFolder();
+
+        /// <summary>
+        /// Returns whether the company file is locked for exclusive use
+        /// </summary>
+        [DllImport("FeaturesBridge.DLL", CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool IsCompanyFileLockedAndInUse();
     }
 }

@@ -22,6 +22,11 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         /// <summary>
         /// Opt-in status is disabled for the feature or general metrics.
         /// </summary>
-        NotOptedIn
+        NotOptedIn,
+
+        /// <summary>
+        /// The host reported no opt-in, or an opt-in value that could not be read.
+        /// </summary>
+        OptedOut
     }
 }
