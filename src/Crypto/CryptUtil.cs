@@ -35,10 +35,11 @@ namespace Intuit.FenriVex.FactsEngine.Crypto
         {
             using (Aes aes = CreateAes())
             {
+                // The IV is one block long, and so is each piece of the encrypted data.
                 int ivLength = aes.IV.Length;
-                if (data.Length < ivLength)
+                if (data.Length <= ivLength || (data.Length - ivLength) % ivLength != 0)
                 {
-                    throw new CryptographicException("The data is too short to hold an IV");
+                    throw new CryptographicException("The data is not an IV followed by whole encrypted blocks");
                 }
 
                 byte[] iv = new byte[ivLength];
