@@ -25,7 +25,8 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         NotOptedIn,
 
         /// <summary>
-        /// The host reported no opt-in, or an opt-in value that could not be read.
+        /// The host's notification gave no opt-in: OptInStatus false, missing or unreadable. Unlike
+        /// NotOptedIn, the context's initial value, it comes from a notification.
         /// </summary>
         OptedOut
     }
