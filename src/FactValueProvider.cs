@@ -77,8 +77,7 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
 
         private void InitializeFactsFromCache()
         {
-            // Declared outside the loop, so a Fact with no Key element reuses the previous fact's
-            // key and overwrites that entry.
+            // A Fact with no Key element is skipped.
             string factKey = string.Empty;
             string filePath = GetCacheFileFullPath();
             // Path.Combine never returns empty here, so a missing cache file surfaces as an
@@ -97,7 +96,7 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
                     if (xmlNode != null) factKey = xmlNode.InnerText;
                     XmlNode factNode = factsNode.SelectSingleNode("Value");
                     // Duplicate keys keep the last value read.
-                    if (factNode != null) this.cacheFactStore[factKey] = factNode.InnerText;
+                    if (xmlNode != null && factNode != null) this.cacheFactStore[factKey] = factNode.InnerText;
                 }
             }
         }

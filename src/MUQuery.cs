@@ -21,8 +21,8 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         private static readonly int defaultQueryTimeoutInSeconds = 15;
 
         private string factEngineMUQueryFile = string.Empty;
-        private string dbReadQuery = string.Empty;
-        private string dbUpdateQuery = string.Empty;
+        private string dbReadQuery = defaultDBReadQuery;
+        private string dbUpdateQuery = defaultDBUpdateQuery;
         private int dbQueryTimeout;
 
         public MUQuery(String factEngineMUQueryFilePath)
@@ -69,8 +69,8 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
                 // Decoded as ASCII, so non-ASCII characters in the queries do not survive.
                 string dbQueryXml = System.Text.Encoding.ASCII.GetString(decryptedBytes);
                 XElement queryDataXML = XDocument.Parse(dbQueryXml).Element("FactsEngineMUSupport").Element("FactsEngineMUDBSupport");
-                // The timeout is set before the queries; a query left absent from the file stays
-                // empty rather than taking its default.
+                // The timeout is set before the queries; a query left absent from the file keeps
+                // its default.
                 this.dbQueryTimeout = int.Parse(queryDataXML.Attribute("QueryTimeoutInSeconds").Value);
                 foreach (XElement element in queryDataXML.Elements("FactsEngineMUQuery"))
                 {
@@ -85,11 +85,19 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
                     }
                 }
             }
-            catch (System.IO.FileLoadException e)
+            catch (System.IO.IOException e)
             {
                 SetDefaults();
             }
             catch (System.InvalidOperationException e)
+            {
+                SetDefaults();
+            }
+            catch (System.NullReferenceException e)
+            {
+                SetDefaults();
+            }
+            catch (System.FormatException e)
             {
                 SetDefaults();
             }

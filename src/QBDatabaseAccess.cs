@@ -239,9 +239,9 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
             catch (Exception ex)
             {
                 this.logger.LogWarning(LogSourceName, "FactEngine : An error occurred while updating facts table; Error:{0}", ex.ToString());
+                return false;
             }
 
-            // Returns true even when the update failed and the error was only logged.
             return true;
         }
     }

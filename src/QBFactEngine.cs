@@ -160,8 +160,8 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         }
 
         /// <summary>
-        /// Only means a host exists; the field is set by the engine thread and cleared after Run
-        /// returns.
+        /// Only means a host exists; the field is set by the engine thread and cleared when Run
+        /// ends, however it ends.
         /// </summary>
         private bool IsEngineRunning()
         {
@@ -254,6 +254,7 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
             {
                 if (engineAppDomain != null)
                 {
+                    currentEngineHost = null;
                     EngineHostFactory.UnloadAppDomain(engineAppDomain, logger);
                 }
 

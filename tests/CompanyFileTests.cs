@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using Intuit.FenriVex.FactsEngine.Helpers;
 using Xunit;
 
@@ -31,6 +32,23 @@ namespace Tests
             Assert.Equal(TestHost.CompanyGUID, unlockedContext.CompanyGUID);
             Assert.Equal("9130354987", unlockedContext.CompanyRealmID);
             Assert.Equal("34.0", unlockedContext.QBVersion);
+        }
+
+        [Fact]
+        public void UpdateDataSourceReportsAFailedUpdate()
+        {
+            QBDatabaseAccess dbAccess = new QBDatabaseAccess(TestHost.CreateCompanyDatabase(), new CFLockCheck(), new WrapperToQBLogger());
+            dbAccess.OpenDBConnection();
+            try
+            {
+                DataSet facts = dbAccess.FillDataSource("SELECT FACT_KEY, FACT_QUERY, FACT_VALUE FROM CF_FACT");
+                facts.Tables[0].Rows.Add("CompanyCountry", null, "Canada");
+                Assert.False(dbAccess.UpdateDataSource(facts));
+            }
+            finally
+            {
+                dbAccess.CloseDBConnection();
+            }
         }
     }
 }

@@ -112,5 +112,42 @@ namespace Tests
                 TestHost.PumpUntilRunEnds(engineCompleted);
             }
         }
+
+        [Fact]
+        public void CloseAfterFailedRunFindsNoEngineToAbort()
+        {
+            string connectionString = TestHost.CreateCompanyDatabase();
+            TestHost.Execute(connectionString, "DROP TABLE CF_FACT");
+            TestHost.CreateDataFolder(TestHost.Config());
+            IFactEngine engine = QBFactEngineFactory.CreateFactEngine();
+            var status = TestHost.OpenStatus(connectionString);
+
+            using (var engineCompleted = new EventWaitHandle(false, EventResetMode.ManualReset, Engine.EngineCompletedEventName))
+            {
+                engine.NotifyQBStatus(status);
+                engine.RunFactEngineNow();
+                Assert.True(TestHost.PumpUntilRunEnds(engineCompleted));
+            }
+
+            TextWriter standardError = Console.Error;
+            StringWriter trace = new StringWriter();
+            Console.SetError(trace);
+            try
+            {
+                status["CFOpen"] = "false";
+                engine.NotifyQBStatus(status);
+                DateTime end = DateTime.Now.AddSeconds(10);
+                while (!trace.ToString().Contains("scheduler thread ended") && DateTime.Now < end)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
+            Assert.Contains("Invoking scheduler action", trace.ToString());
+            Assert.DoesNotContain("Error:", trace.ToString());
+        }
     }
 }
