@@ -61,12 +61,18 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
             }
             finally
             {
-                if (dbAccess != null)
+                try
                 {
-                    dbAccess.CloseDBConnection();
+                    if (dbAccess != null)
+                    {
+                        dbAccess.CloseDBConnection();
+                    }
                 }
-                engineCompletedEvent.Set();
-                engineCompletedEvent.Close();
+                finally
+                {
+                    engineCompletedEvent.Set();
+                    engineCompletedEvent.Close();
+                }
             }
         }
 
