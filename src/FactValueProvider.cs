@@ -90,13 +90,13 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
 
                 XmlDocument factXml = new XmlDocument();
                 factXml.LoadXml(xmlText);
-                foreach (XmlNode factsNode in factXml.SelectNodes("Facts/Fact"))
+                foreach (XmlNode factNode in factXml.SelectNodes("Facts/Fact"))
                 {
-                    XmlNode xmlNode = factsNode.SelectSingleNode("Key");
-                    if (xmlNode != null) factKey = xmlNode.InnerText;
-                    XmlNode factNode = factsNode.SelectSingleNode("Value");
+                    XmlNode keyNode = factNode.SelectSingleNode("Key");
+                    if (keyNode != null) factKey = keyNode.InnerText;
+                    XmlNode valueNode = factNode.SelectSingleNode("Value");
                     // Duplicate keys keep the last value read.
-                    if (xmlNode != null && factNode != null) this.cacheFactStore[factKey] = factNode.InnerText;
+                    if (keyNode != null && valueNode != null) this.cacheFactStore[factKey] = valueNode.InnerText;
                 }
             }
         }
