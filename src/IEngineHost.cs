@@ -1,7 +1,7 @@
 namespace Intuit.FenriVex.FactsEngine.Helpers
 {
     /// <summary>
-    /// Defines basic methods which an ENgineHost should have
+    /// Defines basic methods which an EngineHost should have
     /// </summary>
     internal interface IEngineHost
     {

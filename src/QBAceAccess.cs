@@ -30,9 +30,9 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
             return aceValue;
         }
 
-        public string GetACEValue(string ACEName, MainThreadContextWrapper mainThreadContext, out TimeSpan evaluationonTime)
+        public string GetACEValue(string ACEName, MainThreadContextWrapper mainThreadContext, out TimeSpan evaluationTime)
         {
-            return mainThreadContext.GetAceVariable(ACEName, out evaluationonTime);
+            return mainThreadContext.GetAceVariable(ACEName, out evaluationTime);
         }
     }
 }

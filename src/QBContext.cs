@@ -100,7 +100,7 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         /// Metadata is refreshed only when the open state or connection string changes; tracking
         /// status changes are detected but raise no event.
         /// </summary>
-        public void SetParmeters(string connectionString, TrackingStatus trackingStatusInfo, bool isMultiUserMode, bool isCompanyFileOpen, bool isServerMode, bool isEnabledInXMF)
+        public void SetParameters(string connectionString, TrackingStatus trackingStatusInfo, bool isMultiUserMode, bool isCompanyFileOpen, bool isServerMode, bool isEnabledInXMF)
         {
             bool cfMetadataChanged = false;
             bool trackingStatusChanged = false;

@@ -140,7 +140,7 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
             bool isEnabledInXMF = GetDictionaryValue(qbContextParams, "ControlledRelease", false, s => bool.Parse(s));
 
             // Missing or unparsable opt-in maps to OptedOut, not NotOptedIn.
-            currentQBContext.SetParmeters(connString, isOptedIn ? TrackingStatus.OptedIn : TrackingStatus.OptedOut, isMultiUserMode, isCompanyFileOpen, isServerMode, isEnabledInXMF);
+            currentQBContext.SetParameters(connString, isOptedIn ? TrackingStatus.OptedIn : TrackingStatus.OptedOut, isMultiUserMode, isCompanyFileOpen, isServerMode, isEnabledInXMF);
         }
 
         // Engine Methods

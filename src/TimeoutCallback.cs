@@ -43,7 +43,7 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
         {
             // Manual-reset events stay signalled until reset, so one Set is seen by every later
             // wait.
-            startEvent = new EventWaitHandle(false, EventResetMode.ManualReset); ;
+            startEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
             stopMonitoringEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
             shutdownEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
           

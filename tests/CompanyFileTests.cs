@@ -18,7 +18,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("QB_CF_LOCKED", "1");
             try
             {
-                Exception refused = Assert.ThrowsAny<Exception>(() => context.SetParmeters(connectionString, TrackingStatus.OptedIn, false, true, false, true));
+                Exception refused = Assert.ThrowsAny<Exception>(() => context.SetParameters(connectionString, TrackingStatus.OptedIn, false, true, false, true));
                 Assert.Contains("locked", refused.Message);
                 Assert.Null(context.CompanyGUID);
             }
@@ -28,7 +28,7 @@ namespace Tests
             }
 
             QBContext unlockedContext = new QBContext();
-            unlockedContext.SetParmeters(connectionString, TrackingStatus.OptedIn, false, true, false, true);
+            unlockedContext.SetParameters(connectionString, TrackingStatus.OptedIn, false, true, false, true);
             Assert.Equal(TestHost.CompanyGUID, unlockedContext.CompanyGUID);
             Assert.Equal("9130354987", unlockedContext.CompanyRealmID);
             Assert.Equal("34.0", unlockedContext.QBVersion);
