@@ -85,35 +85,35 @@ namespace Intuit.FenriVex.FactsEngine.Helpers
                     }
                 }
             }
-            catch (System.IO.IOException e)
+            catch (System.IO.IOException)
             {
                 SetDefaults();
             }
-            catch (System.InvalidOperationException e)
+            catch (System.InvalidOperationException)
             {
                 SetDefaults();
             }
-            catch (System.NullReferenceException e)
+            catch (System.NullReferenceException)
             {
                 SetDefaults();
             }
-            catch (System.FormatException e)
+            catch (System.FormatException)
             {
                 SetDefaults();
             }
-            catch (System.Xml.XmlException e)
+            catch (System.Xml.XmlException)
             {
                 SetDefaults();
             }
-            catch (System.Security.Cryptography.CryptographicException e)
+            catch (System.Security.Cryptography.CryptographicException)
             {
                 SetDefaults();
             }
-            catch (System.UnauthorizedAccessException e)
+            catch (System.UnauthorizedAccessException)
             {
                 SetDefaults();
             }
-            catch (System.AccessViolationException e)
+            catch (System.AccessViolationException)
             {
                 SetDefaults();
             }
